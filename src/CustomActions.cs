@@ -231,6 +231,7 @@ namespace DorveTo.Installer.Actions
 			return ActionResult.Success;
 		}
 
+		[CustomAction]
 		public static ActionResult CopyTerraExplorerBinariesAfterDowngrade(Session session)
 		{
 			session.Log("Begin " + nameof(CopyTerraExplorerBinariesAfterDowngrade));
