@@ -40,6 +40,7 @@ namespace DorveTo.Installer.Actions.Tests
 
 		private ActionResult Run(Func<Session, ActionResult> action, params string[] properties)
 		{
+			Assert.True(action.Method.IsDefined(typeof(CustomActionAttribute), false), "the host calls only [CustomAction] methods");
 			session = Microsoft.Deployment.WindowsInstaller.Installer.OpenPackage("", false);
 			for (var i = 0; i < properties.Length; i += 2)
 			{
