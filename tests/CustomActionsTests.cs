@@ -220,21 +220,25 @@ namespace DorveTo.Installer.Actions.Tests
 			var installerEntry = Guid.NewGuid().ToString();
 			var otherGuidEntry = Guid.NewGuid().ToString();
 			var otherEntry = "Other " + installerEntry;
-			var runKey = @"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+			var entries = new[] { installerEntry, otherGuidEntry, otherEntry };
+			var runKeyName = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+			var runKey = @"HKEY_CURRENT_USER\" + runKeyName;
 			Registry.SetValue(runKey, installerEntry, @"C:\Temp\DorveTo AiTemp\setup.exe /restart");
 			Registry.SetValue(runKey, otherGuidEntry, @"C:\Tools\tool.exe");
 			Registry.SetValue(runKey, otherEntry, @"C:\Temp\DorveTo AiTemp\setup.exe");
 			try
 			{
 				Assert.Equal(ActionResult.Success, Run(CustomActions.DeleteInstallersFromWindowsStartup));
-				Assert.Equal(new[] { otherGuidEntry, otherEntry }, new[] { installerEntry, otherGuidEntry, otherEntry }.Where(name => Registry.GetValue(runKey, name, null) != null));
+				Assert.Equal(new[] { otherGuidEntry, otherEntry }, entries.Where(name => Registry.GetValue(runKey, name, null) != null));
 			}
 			finally
 			{
-				using (var run = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
+				using (var run = Registry.CurrentUser.OpenSubKey(runKeyName, true))
 				{
-					run.DeleteValue(otherGuidEntry, false);
-					run.DeleteValue(otherEntry, false);
+					foreach (var name in entries)
+					{
+						run.DeleteValue(name, false);
+					}
 				}
 			}
 		}
