@@ -53,7 +53,7 @@ namespace DorveTo.Installer.Actions
 			var installedVersion = new Version(int.Parse(installedVersionMatch.Groups[1].Value), int.Parse(installedVersionMatch.Groups[2].Value), int.Parse(installedVersionMatch.Groups[3].Value), int.Parse(installedVersionMatch.Groups[4].Value));
 			// This flag only records the installed version's age and does not affect the install
 			// or downgrade decision below.
-			if (installedVersion.Major == 6 && installedVersion.Minor <= 5)
+			if (installedVersion.Major < 6 || installedVersion.Major == 6 && installedVersion.Minor <= 5)
 			{
 				session["TE_65_OR_OLDER"] = "1";
 			}
