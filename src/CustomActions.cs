@@ -130,8 +130,8 @@ namespace DorveTo.Installer.Actions
 			session.Log("Begin " + nameof(CopyHandshakeLicFileToTerraExplorerDirectory));
 			
 			var terraExplorerInstallDir = GetTerraExplorerInstallDirectoryFullName();
-			var defaultProductSettingsFileName = session["APPDIR"]; //product dir
-			var fileName = Path.Combine(defaultProductSettingsFileName, "SLTerraExplorerViewer.lic");
+			var productDir = session["APPDIR"]; //product dir
+			var fileName = Path.Combine(productDir, "SLTerraExplorerViewer.lic");
 			var destinationFileName = Path.Combine(terraExplorerInstallDir, "SLTerraExplorerViewer.lic");
 			File.Copy(fileName, destinationFileName, true);
 
@@ -164,12 +164,12 @@ namespace DorveTo.Installer.Actions
 			session.Log("Begin " + nameof(CopySymbolsToProgramDataDirectory));
 
 			var commonAppDataFolder = session["CommonAppDataFolder"]; //C:\ProgramData
-			var companyName = session["ProductName"];
+			var productName = session["ProductName"];
 			var svSymbolLibSourceDir = session["TempDir_SymbolLibrary"];
 
 			// The ProductName property, not a company name, becomes the folder under the common
 			// application data folder.
-			var svLabelsDestDirFullName = Path.Combine(commonAppDataFolder, companyName, "Labels");
+			var svLabelsDestDirFullName = Path.Combine(commonAppDataFolder, productName, "Labels");
 
 			var svLabelsDestDir = new DirectoryInfo(svLabelsDestDirFullName);
 			if (!svLabelsDestDir.Exists)
@@ -315,11 +315,11 @@ namespace DorveTo.Installer.Actions
 		{
 			session.Log("Begin " + nameof(VerifyDiskSpace));
 
-			Environment.SpecialFolder driverRootDir = Environment.Is64BitOperatingSystem ? Environment.SpecialFolder.ProgramFilesX86 : Environment.SpecialFolder.ProgramFiles;
-			var root = Path.GetPathRoot(Environment.GetFolderPath(driverRootDir));
-			DriveInfo d = new DriveInfo(root);
+			Environment.SpecialFolder programFilesFolder = Environment.Is64BitOperatingSystem ? Environment.SpecialFolder.ProgramFilesX86 : Environment.SpecialFolder.ProgramFiles;
+			var root = Path.GetPathRoot(Environment.GetFolderPath(programFilesFolder));
+			DriveInfo drive = new DriveInfo(root);
 
-			long AmountAvailable = d.AvailableFreeSpace;
+			long AmountAvailable = drive.AvailableFreeSpace;
 
 			// The threshold is 1 GiB (1024 x 1024 x 1024 bytes), measured on the drive that holds
 			// Program Files (x86) on 64-bit Windows. Low space only warns the user and sets a
@@ -352,10 +352,10 @@ namespace DorveTo.Installer.Actions
 			// The 2.2.1 uninstaller is replaced, and so is a missing one, by the uninstall.exe
 			// shipped in the temporary folder. The ini file is only needed to enter this method,
 			// and the exe may still be absent.
-			var uninstallSurveyor = IsDorveTo221Installed()
+			var replaceUninstallExe = IsDorveTo221Installed()
 									|| !File.Exists(exeFileName);
 			
-			if (uninstallSurveyor)
+			if (replaceUninstallExe)
 			{
 				//DorveTo 2.2.1. has a bug which causes not destroying VS data (labels, etc) --> Install DorveTo 2.2.2 and use its uninstall.exe
 				var uninstallExe222TempDir = session["TempDir_UninstallExe222"];
@@ -535,8 +535,8 @@ namespace DorveTo.Installer.Actions
 		private static bool IsDorveTo221OrOlderInstalled()
 		{
 			var vsVersion = GetLegacyDorveToVersion();
-			var is222OrNewerInstalled = vsVersion != null && vsVersion < new Version(2, 2, 2);
-			return is222OrNewerInstalled;
+			var is221OrOlderInstalled = vsVersion != null && vsVersion < new Version(2, 2, 2);
+			return is221OrOlderInstalled;
 		}
 
 		private static string GetTerraExplorerInstallDirectoryFullName()
