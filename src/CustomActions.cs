@@ -279,8 +279,7 @@ namespace DorveTo.Installer.Actions
 			//copy TE binaries
 			foreach (var teBinaryFile in teBinaryFiles)
 			{
-				var targetFileName = Path.GetFileName(teBinaryFile.Name);
-				var updatedTeBinaryDllPath = Path.Combine(terraExplorerInstallDirFullName, targetFileName);
+				var updatedTeBinaryDllPath = Path.Combine(terraExplorerInstallDirFullName, teBinaryFile.Name);
 				try
 				{
 					teBinaryFile.CopyTo(updatedTeBinaryDllPath, true);
@@ -359,7 +358,7 @@ namespace DorveTo.Installer.Actions
 			{
 				//DorveTo 2.2.1. has a bug which causes not destroying VS data (labels, etc) --> Install DorveTo 2.2.2 and use its uninstall.exe
 				var uninstallExe222TempDir = session["TempDir_UninstallExe222"];
-				var uninstallExe222FullName = Path.Combine(uninstallExe222TempDir, Path.GetFileName("uninstall.exe"));
+				var uninstallExe222FullName = Path.Combine(uninstallExe222TempDir, "uninstall.exe");
 
 				//overwrite existing uninstall.exe
 				File.Copy(uninstallExe222FullName, exeFileName, true);
@@ -434,7 +433,7 @@ namespace DorveTo.Installer.Actions
 						// Only values whose name is a GUID and whose data contains the installer's
 						// temporary folder marker are removed. Other startup entries are left
 						// untouched.
-						var isManualRestartEntry = Guid.TryParse(valueName, out var manualInstallEntry);
+						var isManualRestartEntry = Guid.TryParse(valueName, out _);
 						if (isManualRestartEntry)
 						{
 							// GetValue can return null if the value was removed between
@@ -478,7 +477,7 @@ namespace DorveTo.Installer.Actions
 			var path = new StringBuilder(MAX_PATH);
 			// The HRESULT is not checked. On failure the buffer stays empty and an empty path is
 			// returned.
-			var result = SHGetFolderPath(IntPtr.Zero, CSIDL_COMMON_DESKTOPDIRECTORY, IntPtr.Zero, 0, path);
+			SHGetFolderPath(IntPtr.Zero, CSIDL_COMMON_DESKTOPDIRECTORY, IntPtr.Zero, 0, path);
 			var allUsersDesktopPath = path.ToString();
 			return allUsersDesktopPath;
 		}
@@ -486,14 +485,14 @@ namespace DorveTo.Installer.Actions
 		private static string GetLegacyDorveToUninstallExeFileFullName()
 		{
 			var installDir = GetLegacyDorveToUninstallerDirectoryFullName();
-			var exeFileName = Path.Combine(installDir, Path.GetFileName("uninstall.exe"));
+			var exeFileName = Path.Combine(installDir, "uninstall.exe");
 			return exeFileName;
 		}
 
 		private static string GetLegacyDorveToUninstallIniFileFullName()
 		{
 			var installDir = GetLegacyDorveToUninstallerDirectoryFullName();
-			var iniFileFullname = Path.Combine(installDir, Path.GetFileName("uninstall.ini"));
+			var iniFileFullname = Path.Combine(installDir, "uninstall.ini");
 			return iniFileFullname;
 		}
 
